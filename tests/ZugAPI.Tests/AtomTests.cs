@@ -10,7 +10,7 @@ namespace ZugAPI.Tests
   {
     private static readonly string Atom = Path.Combine(AppContext.BaseDirectory, "Atom");
 
-    // Starts the command, ZUG itself unless named, and returns its exit code and what it printed.
+    // Starts the command and returns its exit code and what it printed, stdout then stderr.
     private static (int ExitCode, string Output) Run(string command, params string[] args)
     {
       Process process = Process.Start(new ProcessStartInfo(command, args) { RedirectStandardOutput = true, RedirectStandardError = true });

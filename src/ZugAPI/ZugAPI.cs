@@ -36,8 +36,8 @@ namespace ZugAPI
         int harnessChildPid = _harnessChildPId;
         string processName = Process.GetProcessById(harnessChildPid).ProcessName;
       }
-      NetworkStream networkStream = (NetworkStream) null;
-      TcpClient tcpClient = (TcpClient) null;
+      NetworkStream networkStream = null;
+      TcpClient tcpClient = null;
       try
       {
         tcpClient = new TcpClient();
@@ -58,11 +58,11 @@ namespace ZugAPI
           throw ex1;
         }
       }
-      StreamWriter streamWriter = new StreamWriter((Stream) networkStream);
+      StreamWriter streamWriter = new StreamWriter(networkStream);
       streamWriter.AutoFlush = true;
       try
       {
-        string s = loglevel + ", [" + (object) currentPId + ":" + currentPName + "]: Message : " + message.Replace("\"", "\\\"");
+        string s = loglevel + ", [" + currentPId + ":" + currentPName + "]: Message : " + message.Replace("\"", "\\\"");
         if (tcpClient.Connected)
         {
           streamWriter.WriteLine(s);
@@ -102,7 +102,7 @@ namespace ZugAPI
         if (!Directory.Exists(_dbPath))
           Directory.CreateDirectory(_dbPath);
         SetHarnessAndChildPId();
-        _dbName = "sqlite-" + (object) _harnessPId + ".db3";
+        _dbName = "sqlite-" + _harnessPId + ".db3";
         sqLiteConnection.ConnectionString = "Data Source=" + Path.Combine(_dbPath, _dbName);
         sqLiteConnection.Open();
         SQLiteTransaction sqLiteTransaction = sqLiteConnection.BeginTransaction();

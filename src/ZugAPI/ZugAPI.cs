@@ -189,31 +189,12 @@ namespace ZugAPI
       {
         sqLiteConnection1.ConnectionString = "Data Source=" + Path.Combine(_dbPath, _dbName);
         sqLiteConnection1.Open();
-        int num = _harnessPId;
         SQLiteCommand sqLiteCommand1 = sqLiteConnection1.CreateCommand();
-        SQLiteCommand sqLiteCommand2 = sqLiteCommand1;
-        string str1 = "Select Name From ";
-        string str2 = _tableName;
-        string str3 = " Where ProcessId=";
-        string str4 = num.ToString();
-        string str5 = Quotedstring(str4);
-        string str6 = " And Name=";
-        string str7 = Quotedstring(name);
-        string str8 = str1 + str2 + str3 + str5 + str6 + str7;
-        sqLiteCommand2.CommandText = str8;
+        sqLiteCommand1.CommandText = "Select Name From " + _tableName + " Where ProcessId=" + Quotedstring(_harnessPId.ToString()) + " And Name=" + Quotedstring(name);
         if ((string) sqLiteCommand1.ExecuteScalar() == null)
           throw new Exception("ZugAPI.DLL Error : " + name + " Context Variable is not present.");
         SQLiteCommand sqLiteCommand3 = sqLiteConnection1.CreateCommand();
-        SQLiteCommand sqLiteCommand4 = sqLiteCommand3;
-        string str9 = "Select value From ";
-        string str10 = _tableName;
-        string str11 = " Where ProcessId=";
-        string str12 = num.ToString();
-        string str13 = Quotedstring(str12);
-        string str14 = " And Name=";
-        string str15 = Quotedstring(name);
-        string str16 = str9 + str10 + str11 + str13 + str14 + str15;
-        sqLiteCommand4.CommandText = str16;
+        sqLiteCommand3.CommandText = "Select value From " + _tableName + " Where ProcessId=" + Quotedstring(_harnessPId.ToString()) + " And Name=" + Quotedstring(name);
         return (string) sqLiteCommand3.ExecuteScalar();
       }
       catch (Exception ex)

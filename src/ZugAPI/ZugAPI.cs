@@ -367,12 +367,7 @@ namespace ZugAPI
 
     public object[] DelimitArg(string arg)
     {
-      string text = arg;
-      char[] separators = new char[1]
-      {
-        '^'
-      };
-      return text.Split(separators);
+      return arg.Split('^');
     }
 
     public string getPWD()
